@@ -1,0 +1,10 @@
+namespace EarthModelStudio.ModelSdk;
+
+public interface IModelFactory
+{
+    /// <summary>
+    /// The interface version the add-on reports to the host.
+    /// </summary>
+    int ApiVersion { get; }
+    IModelRuntime Create();
+}

@@ -1,0 +1,16 @@
+using System.Numerics;
+using System.Text.Json;
+using Avalonia.Controls;
+using GC.ModelSdk;
+
+namespace QuabeTec.EarthModels;
+
+/// <summary>
+/// Host entry point; each Create call returns a new EarthModelRuntime instance.
+/// </summary>
+public sealed class RevolutionModelFactory : IModelFactory
+{
+    public int ApiVersion => 1;
+
+    public IModelRuntime Create() => new EarthModelRuntime();
+}

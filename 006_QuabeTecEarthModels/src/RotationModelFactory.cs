@@ -1,0 +1,24 @@
+using GC.ModelSdk;
+
+namespace QuabeTec.EarthModels
+{
+    // ============================================================
+    // Фабрика модели
+    // ============================================================
+    public sealed class RotationModelFactory : IModelFactory
+    {
+        /// <summary>
+        /// Interface version the host checks before use; stays 1 unless the implemented interface
+        /// changes.
+        /// </summary>
+        public int ApiVersion => 1;
+
+        /// <summary>
+        /// Each call returns a new runtime; no instance is cached or shared.
+        /// </summary>
+        public IModelRuntime Create()
+        {
+            return new EarthModelRuntime();
+        }
+    }
+}
