@@ -6,7 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Controls.Primitives;
-using GC.ModelSdk;
+using EarthModelStudio.ModelSdk;
 
 namespace QuabeTec.EarthModels
 {

@@ -7,7 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GC.ModelSdk;
+using EarthModelStudio.ModelSdk;
 
 namespace QuabeTec.EarthModels
 {

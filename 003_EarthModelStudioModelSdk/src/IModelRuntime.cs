@@ -1,4 +1,5 @@
 using System;
+using Avalonia.Controls;
 
 namespace EarthModelStudio.ModelSdk;
 
@@ -10,4 +11,9 @@ public interface IModelRuntime : IDisposable
 {
     // Default no-op so runtimes that do not need host callbacks are unaffected.
     void Prepare(IModelContext context) { }
+
+    /// <summary>
+    /// Builds the model's view on the UI thread, after Prepare has run.
+    /// </summary>
+    Control CreateView(IModelContext context);
 }

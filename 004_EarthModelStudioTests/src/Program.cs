@@ -64,6 +64,9 @@ internal static class Program
             SkiaApplicationExtensions.UseSkia(AppBuilder.Configure<App>()),
             new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .SetupWithoutStarting();
+        // The steps below wait on the services synchronously; without the dispatcher's context
+        // their continuations run on the thread pool instead of waiting for a dispatcher pump.
+        SynchronizationContext.SetSynchronizationContext(null);
         L.I.Initialize("zh-CN");
 
         int failures = 0;
@@ -193,7 +196,7 @@ internal static class Program
 
         var launcher = LauncherUpdater.DownloadAsync(paths, update.Remote).GetAwaiter().GetResult();
         Console.WriteLine("启动器下载: " + launcher.Message);
-        Check(launcher.State == UpdateRunState.Succeeded, "启动器下载成功", ref failures);
+        Check(launcher.State == UpdateRunState.Ready, "启动器下载成功", ref failures);
         Check(!string.IsNullOrWhiteSpace(launcher.PackageName), "得到新版包名", ref failures);
         Check(File.Exists(Path.Combine(paths.InstallDirectory, launcher.PackageName ?? "")), "新版已存到当前目录", ref failures);
         // The old launcher must still exist at this point, because deleting it is left to the

@@ -9,7 +9,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GC.ModelSdk;
+using EarthModelStudio.ModelSdk;
 using IO = System.IO;
 
 namespace QuabeTec.EarthModels;
@@ -47,9 +47,9 @@ public sealed class EarthModelView : UserControl, IDisposable
     private ModelButton? _overheadButton;
     private TextBlock? _zoomText;
     private TextBlock? _cardState, _cardTitle, _cardDate, _cardDirect, _cardNote;
-    private bool _playing;
-    private bool _labels, _orbit, _grid, _tilt;
-    private bool _showLessons;
+    private bool _playing = true;
+    private bool _labels = true, _orbit = true, _grid = true, _tilt;
+    private bool _showLessons = true;
     private bool _showCloseup;
     private bool _overhead;
     private double _lastDeclination;
@@ -255,8 +255,8 @@ public sealed class EarthModelView : UserControl, IDisposable
             }
         };
 
-        // The label starts as "pause" while _playing starts false. SetPlaying rewrites it on the
-        // first toggle.
+        // The canvas starts playing, so the label starts as "pause". SetPlaying rewrites it on
+        // each toggle.
         _playButton = MakeButton(_texts["pause"], TogglePlay);
         _playButton.MinWidth = 74;
         var right = new StackPanel

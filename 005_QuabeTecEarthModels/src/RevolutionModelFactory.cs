@@ -1,7 +1,7 @@
 using System.Numerics;
 using System.Text.Json;
 using Avalonia.Controls;
-using GC.ModelSdk;
+using EarthModelStudio.ModelSdk;
 
 namespace QuabeTec.EarthModels;
 

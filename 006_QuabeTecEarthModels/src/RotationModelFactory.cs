@@ -1,4 +1,4 @@
-using GC.ModelSdk;
+using EarthModelStudio.ModelSdk;
 
 namespace QuabeTec.EarthModels
 {

@@ -29,17 +29,17 @@ public static class ContributorsService
         // trimmed first.
         string url = string.IsNullOrWhiteSpace(repository) ? "https://gitcode.com/example-owner/example-repo" : repository.Trim();
         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
-            return "https://api.gitcode.com/api/v5/repos/example-owner/example-repo/contributors";
+            return GitCodeRemote.ApiBase + "/repos/example-owner/example-repo/contributors";
 
         string[] seg = uri.AbsolutePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (seg.Length < 2)
-            return "https://api.gitcode.com/api/v5/repos/example-owner/example-repo/contributors";
+            return GitCodeRemote.ApiBase + "/repos/example-owner/example-repo/contributors";
 
         // A clone URL ending in ".git" loses those four characters: "b.git" becomes "b".
         string repo = seg[1].EndsWith(".git", StringComparison.OrdinalIgnoreCase)
             ? seg[1][..^4]
             : seg[1];
-        return $"https://api.gitcode.com/api/v5/repos/{seg[0]}/{repo}/contributors";
+        return $"{GitCodeRemote.ApiBase}/repos/{seg[0]}/{repo}/contributors";
     }
 
     public static async Task<List<Contributor>> FetchAsync(string repository, CancellationToken ct = default)

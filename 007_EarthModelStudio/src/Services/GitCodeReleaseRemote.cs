@@ -35,14 +35,14 @@ public sealed class GitCodeReleaseRemote : IModelRemote
     {
         _content = new GitCodeRemote(manifestUrl, repository);
         var (owner, repo) = ParseOwnerRepo(repository);
-        _releasesUrl = $"https://api.gitcode.com/api/v5/repos/{owner}/{repo}/releases";
+        _releasesUrl = $"{GitCodeRemote.ApiBase}/repos/{owner}/{repo}/releases";
         // The display name keeps the repository as given, minus trailing slashes, and ends in "
         // (Release)".
         DisplayName = (string.IsNullOrWhiteSpace(repository)
             ? "https://gitcode.com/example-owner/example-repo" : repository.TrimEnd('/')) + " (Release)";
     }
 
-    private static (string Owner, string Repo) ParseOwnerRepo(string url)
+    internal static (string Owner, string Repo) ParseOwnerRepo(string? url)
     {
         if (!Uri.TryCreate(string.IsNullOrWhiteSpace(url) ? "https://gitcode.com/example-owner/example-repo" : url.Trim(),
                            UriKind.Absolute, out Uri? uri))

@@ -12,11 +12,11 @@ public interface IModelRemote
 {
     string DisplayName { get; }
 
-    Task<RepoVersion> GetVersionAsync(CancellationToken ct);
+    Task<RepoVersion?> GetVersionAsync(CancellationToken ct);
 
     Task<IReadOnlyList<RepoEntry>> ListTreeAsync(string rootPath, CancellationToken ct);
 
-    Task<byte[]> DownloadAsync(RepoEntry entry, CancellationToken ct);
+    Task<byte[]?> DownloadAsync(RepoEntry entry, CancellationToken ct);
 
-    Task<byte[]> DownloadPackageAsync(RepoPackage package, CancellationToken ct);
+    Task<byte[]?> DownloadPackageAsync(RepoPackage package, CancellationToken ct);
 }

@@ -21,14 +21,17 @@ public static class LauncherUpdater
     public static string CurrentRid => UpdateService.CurrentRid;
 
     /// <summary>Release 发布包的平台名。</summary>
-    public static string PlatformLabel => CurrentRid switch
+    public static string PlatformLabel => LabelFor(CurrentRid);
+
+    /// <summary>发布包标识对应的平台名。</summary>
+    public static string LabelFor(string rid) => rid switch
     {
         "win-x64" => "win-amd64",
         "win-arm64" => "win-arm64",
         "osx-arm64" => "mac-arm64",
         "osx-x64" => "mac-x64",
         "linux-x64" => "linux-amd64",
-        _ => CurrentRid
+        _ => rid
     };
 
     /// <summary>读 Release 清单，有比当前更新的版本返回版本号。</summary>

@@ -65,7 +65,7 @@ public sealed class UpdateService
         return new GitCodeReleaseRemote(settings.UpdateManifestUrl, settings.UpdateRepository);
     }
 
-    public async Task<UpdateResult> RunAsync(bool force, IProgress<UpdateProgress>? progress, CancellationToken ct = default)
+    public async Task<UpdateResult> RunAsync(bool force, IProgress<UpdateProgress>? progress = null, CancellationToken ct = default)
     {
         var devMode = _paths.IsDevelopment && Environment.GetEnvironmentVariable("EMS_DEV_UPDATE") != "1";
         if (!force && !_settings.Current.AutoUpdateOnStartup)
@@ -75,7 +75,7 @@ public sealed class UpdateService
         RepoVersion? repo;
         try { repo = await _remote.GetVersionAsync(ct); }
         catch (OperationCanceledException) { throw; }
-        catch (Exception ex) { return new UpdateResult { Outcome = UpdateOutcome.Unavailable, Message = L.I["update.offline"], Error = ex.Message }; }
+        catch (Exception ex) { return new UpdateResult { Outcome = UpdateOutcome.OfflineUsable, Message = L.I["update.offline"], Error = ex.Message }; }
         if (repo is null) return new UpdateResult { Outcome = UpdateOutcome.Unavailable, Message = L.I["update.noManifest"] };
         _settings.Current.LastUpdateCheck = DateTime.UtcNow.ToString("O");
         _settings.Save();
@@ -135,7 +135,7 @@ public sealed class UpdateService
     }
 
     /// <summary>只下载"清单 json + 同名 .model 目录"，拒绝绝对路径与含 .. 的路径。</summary>
-    private static bool IsPayload(string id, string relative)
+    internal static bool IsPayload(string id, string relative)
     {
         var path = relative.Replace('\\', '/');
         if (path.StartsWith('/') || path.Contains("..", StringComparison.Ordinal)) return false;

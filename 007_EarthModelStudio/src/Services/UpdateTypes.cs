@@ -26,6 +26,10 @@ public enum UpdateOutcome
     Unavailable,
 
     Disabled,
+
+    UpToDate,
+
+    OfflineUsable,
 }
 
 public enum UpdateRunState
@@ -33,4 +37,35 @@ public enum UpdateRunState
     UpToDate,
     Ready,
     Failed,
+}
+
+/// <summary>
+/// One step of a model update run, shown in the update bar.
+/// </summary>
+public sealed class UpdateProgress
+{
+    public double Value { get; init; }
+    public string Message { get; init; } = "";
+    public string? Detail { get; init; }
+}
+
+/// <summary>
+/// One step of the launcher download, shown in the updater window.
+/// </summary>
+public sealed class UpdateProgressInfo
+{
+    public double Value { get; init; }
+    public string Stage { get; init; } = "";
+}
+
+/// <summary>
+/// Result of a launcher download: Ready carries the new package's file name and path.
+/// </summary>
+public sealed class UpdateRunResult
+{
+    public UpdateRunState State { get; init; }
+    public string? Version { get; init; }
+    public string Message { get; init; } = "";
+    public string? PackageName { get; init; }
+    public string? NewAppPath { get; init; }
 }

@@ -7,7 +7,7 @@ namespace EarthModelStudio.Views;
 /// <summary>
 /// Code-behind for the about page; all content comes from bindings.
 /// </summary>
-public class AboutView : UserControl
+public partial class AboutView : UserControl
 {
     public AboutView() => InitializeComponent();
 

@@ -37,9 +37,9 @@ public partial class ConfirmWindow : Window
             var shell = new Border
             {
                 CornerRadius = new CornerRadius(14),
-                BorderBrush = FindResource("Line") as IBrush ?? Brushes.Gray,
+                BorderBrush = this.FindResource("Line") as IBrush ?? Brushes.Gray,
                 BorderThickness = new Thickness(1),
-                Background = FindResource("Surface") as IBrush ?? Brushes.White,
+                Background = this.FindResource("Surface") as IBrush ?? Brushes.White,
                 ClipToBounds = true,
                 Child = content,
             };

@@ -4,17 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace EarthModelStudio.Views;
 
-public class SettingsView : UserControl
+public partial class SettingsView : UserControl
 {
     public SettingsView() => InitializeComponent();
-
-    [ExcludeFromCodeCoverage]
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

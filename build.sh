@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# ./build.sh          build every project (launcher, SDK, tools, models into model/<id>/<id>.model/)
+# ./build.sh stamp    write version.json (root and model/) and each model manifest's build hash
+# ./build.sh test     build, stamp, then the unit tests and the harness (update chain + screenshots)
+# ./build.sh run      build and start the launcher
+set -euo pipefail
+cd "$(dirname "$0")"
+export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+
+build() { dotnet build EarthModelStudio.sln -c Debug -nologo -v q -clp:ErrorsOnly; }
+stamp() { dotnet run --project 001_part/VersionStamp.csproj -c Debug --no-build -- "$PWD"; }
+harness() { LANG=zh_CN.UTF-8 dotnet 004_EarthModelStudioTests/bin/Debug/net10.0/EarthModelStudio.Tests.dll "$@"; }
+
+case "${1:-build}" in
+  build) build ;;
+  stamp) build; stamp ;;
+  test)
+    build
+    stamp
+    dotnet test EarthModelStudio.UnitTests/EarthModelStudio.UnitTests.csproj -c Debug --no-build -nologo
+    harness --update-test "$PWD"
+    out=$(harness screenshots | tee /dev/stderr)
+    # The screenshot run must have played both earth models and rendered every page.
+    for want in "page -> screenshots/page-home.png" "page -> screenshots/page-player.png" "page -> screenshots/page-player-rotation.png"; do
+      grep -qF "$want" <<<"$out" || { echo "harness: missing $want" >&2; exit 1; }
+    done
+    ;;
+  run) build; dotnet run --project 007_EarthModelStudio/EarthModelStudio.csproj -c Debug --no-build ;;
+  *) echo "usage: ./build.sh [build|stamp|test|run]" >&2; exit 2 ;;
+esac
