@@ -215,7 +215,7 @@ namespace QuabeTec.EarthModels
         /// </summary>
         private static IBrush ZoneBrush(string id) => id switch
         {
-            "torrid-north" or "torrid-south" => new SolidColorBrush(Color.Parse("#FFA84C")),
+            "torrid" or "torrid-north" or "torrid-south" => new SolidColorBrush(Color.Parse("#FFA84C")),
             "north-temperate" or "south-temperate" => new SolidColorBrush(Color.Parse("#6ED28C")),
             _ => new SolidColorBrush(Color.Parse("#96C8FF"))
         };

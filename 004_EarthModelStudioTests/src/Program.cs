@@ -129,9 +129,9 @@ internal static class Program
         // ── 1. 首次启动：无需登录，应下载两个模型 ──
         var run1 = update.RunAsync(true).GetAwaiter().GetResult();
         Console.WriteLine($"首次启动: {run1.Message} 更新数={run1.UpdatedModels}");
-        // The count of 2 assumes the repository publishes exactly the two ids listed below; adding
-        // a model to model/ changes this expectation.
-        Check(run1.UpdatedModels == 2, "首次启动下载 2 个模型", ref failures);
+        // The count of 3 assumes the repository publishes exactly three models (the two ids listed
+        // below and geography); adding a model to model/ changes this expectation.
+        Check(run1.UpdatedModels == 3, "首次启动下载 3 个模型", ref failures);
 
         string[] ids = ["earth-rotation", "earth-revolution"];
         foreach (var id in ids)
@@ -151,7 +151,7 @@ internal static class Program
 
         // ── 3. 模型改版：改清单版本号，应只更新该模型 ──
         var newStamp = Json.Read<RepoVersion>(Path.Combine(remote, "version.json"))!;
-        Check(newStamp.Models.Count == 2 && !string.IsNullOrWhiteSpace(newStamp.Models[0].Version),
+        Check(newStamp.Models.Count == 3 && !string.IsNullOrWhiteSpace(newStamp.Models[0].Version),
             "version.json 里模型版本由构建自动生成", ref failures);
         var bumped = newStamp.Models[0];
         // Only the first model's version is changed, so only that model should be refetched. The
