@@ -17,13 +17,15 @@ case "${1:-build}" in
   test)
     build
     stamp
-    dotnet test EarthModelStudio.UnitTests/EarthModelStudio.UnitTests.csproj -c Debug --no-build -nologo
+    unit=$(dotnet test EarthModelStudio.UnitTests/EarthModelStudio.UnitTests.csproj -c Debug --no-build -nologo 2>&1 | tee /dev/stderr)
     harness --update-test "$PWD"
     out=$(harness screenshots | tee /dev/stderr)
     # The screenshot run must have played both earth models and rendered every page.
     for want in "page -> screenshots/page-home.png" "page -> screenshots/page-player.png" "page -> screenshots/page-player-rotation.png"; do
       grep -qF "$want" <<<"$out" || { echo "harness: missing $want" >&2; exit 1; }
     done
+    summary=$(grep -E "Passed: +[0-9]+" <<<"$unit" | tail -1)
+    echo "unit: $(sed -E 's/.*Passed: +([0-9]+).*/\1/' <<<"$summary") passed, $(sed -E 's/.*Failed: +([0-9]+).*/\1/' <<<"$summary") failed"
     ;;
   run) build; dotnet run --project 007_EarthModelStudio/EarthModelStudio.csproj -c Debug --no-build ;;
   *) echo "usage: ./build.sh [build|stamp|test|run]" >&2; exit 2 ;;
