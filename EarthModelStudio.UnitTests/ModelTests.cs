@@ -26,6 +26,8 @@ public class ModelPlayTests
         var settings = new SettingsService(home.Paths);
         settings.Load();
         var stages = new List<string>();
+        // Models get the launcher's language; the checks below read the Chinese texts.
+        L.I.Initialize("zh-CN");
         var model = new ModelHost(home.Paths, settings, new MemoryBudget()).Load(package, () => { }, (_, stage) => stages.Add(stage));
         var window = new Window { Width = 1240, Height = 820, Content = model.View };
         window.Show();
