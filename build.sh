@@ -21,7 +21,9 @@ case "${1:-build}" in
     harness --update-test "$PWD"
     out=$(harness screenshots | tee /dev/stderr)
     # The screenshot run must have played both earth models and rendered every page.
-    for want in "page -> screenshots/page-home.png" "page -> screenshots/page-player.png" "page -> screenshots/page-player-rotation.png"; do
+    for want in "page -> screenshots/page-home.png" "page -> screenshots/page-player.png" "page -> screenshots/page-player-rotation.png" \
+                "缩放=1.00→1.25→1.00" "捏合 100→150px = 1.50×" "夏至按钮: 已定格=True 角度=90 课堂卡显示 23.5°N=True" \
+                "earth-revolution: 节气定位=True 视图切换=True" "earth-rotation: 课堂演示卡=True 交互提示=True"; do
       grep -qF "$want" <<<"$out" || { echo "harness: missing $want" >&2; exit 1; }
     done
     summary=$(grep -E "Passed: +[0-9]+" <<<"$unit" | tail -1)
