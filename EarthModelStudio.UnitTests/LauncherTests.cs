@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using EarthModelStudio.Models;
 using EarthModelStudio.Services;
 using EarthModelStudio.ViewModels;
@@ -265,8 +266,15 @@ public class LauncherPageTests
         Assert.Equal("no.such.key", L.I["no.such.key"]);
         Assert.Equal("中文", L.I.Pick(new() { ["zh-CN"] = "中文" }, "x"));
 
+        var window = new EarthModelStudio.Views.MainWindow { DataContext = vm };
+        window.Show();
+        // The window's texts follow the switch even after a collection.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         vm.Settings.SelectedLanguage = vm.Settings.Languages.First(l => l.Code == "zh-CN");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.Equal("首页", L.I["nav.home"]);
+        Assert.Contains(window.GetVisualDescendants().OfType<Avalonia.Controls.Button>(), b => Equals(b.Content, "首页"));
         Assert.Equal("共 3 个", L.I.F("home.count", 3));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 
@@ -23,11 +24,20 @@ public sealed class LocExtension : MarkupExtension
         Key = key;
     }
 
+    /// <summary>
+    /// Avalonia holds a binding's source weakly, and L watches it weakly too: each target keeps its
+    /// strings alive for as long as it lives itself.
+    /// </summary>
+    private static readonly ConditionalWeakTable<object, List<LocalizedString>> Holders = new();
+
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
+        var source = L.I.For(Key);
+        if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget { TargetObject: { } target })
+            Holders.GetOrCreateValue(target).Add(source);
         return new Binding(nameof(LocalizedString.Value), BindingMode.Default)
         {
-            Source = L.I.For(Key)
+            Source = source
         };
     }
 }
