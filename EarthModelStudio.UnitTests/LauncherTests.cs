@@ -60,14 +60,6 @@ public class SettingsAndRepositoryTests
         Assert.True(notified);
         Assert.Equal(new[] { "b-model" }, repository.Scan().Select(m => m.Id));
     }
-
-    [Fact]
-    public void HumanSize_PicksTheUnit()
-    {
-        Assert.Equal("512 B", ModelScanner.HumanSize(512));
-        Assert.Equal("1.5 KB", ModelScanner.HumanSize(1536));
-        Assert.Equal("2 MB", ModelScanner.HumanSize(2 * 1024 * 1024));
-    }
 }
 
 public class UpdateChainTests

@@ -42,13 +42,7 @@ public static class ModelInstaller
             }
             ct.ThrowIfCancellationRequested();
 
-            var finalDir = Path.Combine(modelRoot, id);
-            var oldDir = finalDir + ".old";
-            if (Directory.Exists(oldDir)) Directory.Delete(oldDir, recursive: true);
-            if (Directory.Exists(finalDir)) Directory.Move(finalDir, oldDir);
-            try { Directory.Move(staging, finalDir); }
-            catch { if (Directory.Exists(oldDir) && !Directory.Exists(finalDir)) Directory.Move(oldDir, finalDir); throw; }
-            if (Directory.Exists(oldDir)) { try { Directory.Delete(oldDir, recursive: true); } catch { } }
+            UpdateService.SwapIn(staging, Path.Combine(modelRoot, id));
         }
         catch
         {

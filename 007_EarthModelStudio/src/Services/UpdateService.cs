@@ -190,18 +190,24 @@ public sealed class UpdateService
             var finalDir = Path.Combine(_paths.ModelRoot, model.Id);
             if (Directory.Exists(Path.Combine(finalDir, "src"))) // 防御：绝不覆盖含源码的目录
                 throw new InvalidOperationException("目标目录含模型源码 src/，拒绝覆盖: " + finalDir);
-            var oldDir = finalDir + ".old";
-            if (Directory.Exists(oldDir)) Directory.Delete(oldDir, recursive: true);
-            if (Directory.Exists(finalDir)) Directory.Move(finalDir, oldDir);
-            try { Directory.Move(staging, finalDir); }
-            catch { if (Directory.Exists(oldDir) && !Directory.Exists(finalDir)) Directory.Move(oldDir, finalDir); throw; }
-            if (Directory.Exists(oldDir)) { try { Directory.Delete(oldDir, recursive: true); } catch { } }
+            SwapIn(staging, finalDir);
         }
         catch
         {
             try { if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true); } catch { }
             throw;
         }
+    }
+
+    /// <summary>原子替换：旧目录改名 → staging 改名 → 成功后回收旧目录（失败则放回旧目录）。</summary>
+    internal static void SwapIn(string staging, string finalDir)
+    {
+        var oldDir = finalDir + ".old";
+        if (Directory.Exists(oldDir)) Directory.Delete(oldDir, recursive: true);
+        if (Directory.Exists(finalDir)) Directory.Move(finalDir, oldDir);
+        try { Directory.Move(staging, finalDir); }
+        catch { if (Directory.Exists(oldDir) && !Directory.Exists(finalDir)) Directory.Move(oldDir, finalDir); throw; }
+        if (Directory.Exists(oldDir)) { try { Directory.Delete(oldDir, recursive: true); } catch { } }
     }
 
     private static string Safe(string value)

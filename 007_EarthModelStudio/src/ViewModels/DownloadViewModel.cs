@@ -51,9 +51,10 @@ public partial class DownloadViewModel : ObservableObject
         LoadSources();
     }
 
-    /// <summary>页面显示时：首次进入读取所选源。</summary>
+    /// <summary>页面显示时：按设置更新源列表（源可能在设置页被停用），首次进入读取所选源。</summary>
     public void OnShown()
     {
+        LoadSources();
         if (SelectedSource is null) SelectedSource = Sources.FirstOrDefault();
         else if (Models.Count == 0 && !IsBusy) _ = RefreshAsync();
     }
