@@ -143,15 +143,7 @@ public sealed class CelestialView : Control, IDisposable
         }
     }
 
-    public string DeclinationLabel
-    {
-        get
-        {
-            var d = SubsolarLatitude;
-            if (Math.Abs(d) < 0.05) return "0° " + Text("lat.equator");
-            return $"{Math.Abs(d):0.0}°" + (d > 0 ? Text("northShort") : Text("southShort"));
-        }
-    }
+    public string DeclinationLabel => Texts?.Latitude(SubsolarLatitude) ?? $"{SubsolarLatitude:0.0}°";
 
     public double Zoom
     {

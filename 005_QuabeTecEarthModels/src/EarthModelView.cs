@@ -725,8 +725,7 @@ public sealed class EarthModelView : UserControl, IDisposable
         // Values under 0.05° in size would print as "0.0°" with a hemisphere suffix, so they are
         // shown as the equator instead. Example: 0.04 → equator, 12.34 → "12.3°" plus the north
         // suffix.
-        if (Math.Abs(d) < 0.05) return "0° " + _texts["lat.equator"];
-        return $"{Math.Abs(d):0.0}°" + (d > 0 ? _texts["northShort"] : _texts["southShort"]);
+        return _texts.Latitude(d);
     }
 
     // ---------------------------------------------------------------------

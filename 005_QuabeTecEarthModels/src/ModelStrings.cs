@@ -37,6 +37,13 @@ public sealed class ModelStrings
         }
     }
 
+    /// <summary>A latitude as the card and the sky show it: "23.5°N", or the equator near 0.</summary>
+    public string Latitude(double deg)
+    {
+        if (Math.Abs(deg) < 0.05) return "0° " + this["lat.equator"];
+        return $"{Math.Abs(deg):0.0}°" + (deg > 0 ? this["northShort"] : this["southShort"]);
+    }
+
     /// <summary>Picks a scene text by language: current, zh-CN, en, any; else the fallback.</summary>
     public string Pick(Dictionary<string, string>? dict, string fallback)
     {

@@ -15,9 +15,10 @@ public sealed class ModelSourceClient
         _paths = paths;
     }
 
-    public static string? LocalPath(ModelSource source)
+    /// <summary>The folder a local source names (a rooted path or a file: URL), else null.</summary>
+    public static string? LocalPath(string address)
     {
-        var url = source.Url.Trim();
+        var url = address.Trim();
         if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(url, UriKind.Absolute, out var uri))
             return uri.LocalPath;
         return Path.IsPathRooted(url) ? url : null;
@@ -25,7 +26,7 @@ public sealed class ModelSourceClient
 
     public async Task<SourceIndex> LoadAsync(ModelSource source, CancellationToken ct)
     {
-        var local = LocalPath(source);
+        var local = LocalPath(source.Url);
         if (local != null)
         {
             if (!Directory.Exists(local))

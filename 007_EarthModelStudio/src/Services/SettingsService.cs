@@ -74,9 +74,7 @@ public sealed class SettingsService
     public static string SourceName(string url)
     {
         var value = url.Trim().TrimEnd('/', '\\');
-        if (value.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(value, UriKind.Absolute, out var file))
-            value = file.LocalPath;
-        if (Path.IsPathRooted(value)) return Path.GetFileName(value) is { Length: > 0 } name ? name : value;
+        if (ModelSourceClient.LocalPath(value) is { } local) return Path.GetFileName(local) is { Length: > 0 } name ? name : local;
         if (Uri.TryCreate(value, UriKind.Absolute, out var uri))
         {
             var path = uri.AbsolutePath.Trim('/');

@@ -10,7 +10,6 @@ namespace EarthModelStudio.ViewModels;
 public partial class DownloadViewModel : ObservableObject
 {
     private readonly AppServices _services;
-    private readonly MainViewModel _main;
     private CancellationTokenSource? _loadCts;
 
     public ObservableCollection<SourceItemViewModel> Sources { get; } = new();
@@ -31,7 +30,6 @@ public partial class DownloadViewModel : ObservableObject
     public DownloadViewModel(AppServices services, MainViewModel main)
     {
         _services = services;
-        _main = main;
         DownloadCommand = new RelayCommand<RemoteModelRowViewModel>(Download);
         Jobs.CollectionChanged += (_, e) =>
         {
@@ -159,7 +157,6 @@ public partial class DownloadViewModel : ObservableObject
     {
         var installed = InstalledIds();
         foreach (var row in Models) row.Installed = installed.Contains(row.Model.Id);
-        OnPropertyChanged(nameof(JobSummary));
     }
 
     [RelayCommand] private void ToggleBackground() => IsBackgroundOpen = !IsBackgroundOpen;
