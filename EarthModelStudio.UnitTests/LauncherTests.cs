@@ -138,6 +138,33 @@ public class UpdateChainTests
     }
 
     [Fact]
+    public async Task ApplyScript_FindsThePackageInTheInstallFolderWhenTheDataFolderIsElsewhere()
+    {
+        // The data folder is the temporary one; the install folder is where the tests run.
+        using var home = new TempHome();
+        Assert.NotEqual(home.Root, home.Paths.InstallDirectory);
+        string Package(string version) => Path.Combine(home.Paths.InstallDirectory, $"GC-{version}-{LauncherUpdater.PlatformLabel}.exe");
+        File.WriteAllText(Package("0.0.1"), "");
+        File.WriteAllText(Package("0.0.2"), "");
+        var marker = Path.Combine(home.Paths.UpdateRoot, "update.txt");
+        File.WriteAllText(marker, $"NAME={Path.GetFileName(Package("0.0.2"))}\nVERSION=0.0.2\nPLATFORM={LauncherUpdater.PlatformLabel}\n");
+        try
+        {
+            Assert.True(LauncherUpdater.ScheduleApply(home.Paths, Path.GetFileName(Package("0.0.2"))));
+            // The script waits two seconds for the launcher to exit, then clears the older package.
+            for (var i = 0; i < 100 && File.Exists(marker); i++) await Task.Delay(100);
+            Assert.False(File.Exists(marker));
+            Assert.False(File.Exists(Package("0.0.1")));
+            Assert.True(File.Exists(Package("0.0.2")));
+        }
+        finally
+        {
+            File.Delete(Package("0.0.1"));
+            File.Delete(Package("0.0.2"));
+        }
+    }
+
+    [Fact]
     public void ReleaseNames_MapToRuntimeIds()
     {
         var asset = new ReleaseAsset();
@@ -228,6 +255,27 @@ public class LauncherPageTests
         Assert.True(await TempHome.WaitFor(() => row.Installed));
         Assert.Contains(vm.Home.Models, m => m.Package.Id == "beta");
         Assert.True(page.HasJobs);
+    }
+
+    [AvaloniaFact]
+    public async Task DownloadPage_LetsGoOfTheSelectedSourceRemovedInSettings()
+    {
+        using var home = new TempHome();
+        var source = home.Dir("source");
+        TempHome.WriteModel(source, "alpha");
+        var vm = new MainViewModel(AppServices.Create());
+        vm.GoDownload();
+        var page = vm.Download;
+        page.ImportUrl = source;
+        page.ImportCommand.Execute(null);
+        Assert.True(await TempHome.WaitFor(() => page.Models.Count == 1 && !page.IsBusy));
+
+        vm.GoSettings();
+        vm.Settings.Sources.First(s => s.Model.Url == source).RemoveCommand.Execute(null);
+        vm.GoDownload();
+        Assert.NotNull(page.SelectedSource);
+        Assert.NotEqual(source, page.SelectedSource!.Model.Url);
+        Assert.DoesNotContain(page.Models, m => m.Model.Id == "alpha");
     }
 
     [AvaloniaFact]

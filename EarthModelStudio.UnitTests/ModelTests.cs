@@ -4,6 +4,7 @@ using System.Numerics;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.VisualTree;
 using EarthModelStudio.Models;
 using EarthModelStudio.Services;
@@ -20,7 +21,7 @@ namespace EarthModelStudio.UnitTests;
 /// <summary>The built models, loaded the way the launcher loads them (ModelHost, own load context).</summary>
 public class ModelPlayTests
 {
-    private static (LoadedModel Model, List<string> Stages) Play(TempHome home, string id)
+    private static (ModelPackage Package, LoadedModel Model, List<string> Stages) Load(TempHome home, string id)
     {
         var package = ModelScanner.Scan(Path.Combine(TempHome.RepoRoot, "model")).Single(p => p.Id == id);
         var settings = new SettingsService(home.Paths);
@@ -29,6 +30,12 @@ public class ModelPlayTests
         // Models get the launcher's language; the checks below read the Chinese texts.
         L.I.Initialize("zh-CN");
         var model = new ModelHost(home.Paths, settings, new MemoryBudget()).Load(package, () => { }, (_, stage) => stages.Add(stage));
+        return (package, model, stages);
+    }
+
+    private static (LoadedModel Model, List<string> Stages) Play(TempHome home, string id)
+    {
+        var (_, model, stages) = Load(home, id);
         var window = new Window { Width = 1240, Height = 820, Content = model.View };
         window.Show();
         return (model, stages);
@@ -53,6 +60,40 @@ public class ModelPlayTests
         Assert.Equal(90d, (double)Prop(canvas, "OrbitAngle")!, 6);
         Assert.False((bool)Prop(canvas, "IsPlaying")!);
         model.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Space_PlaysAndPausesInThePlayerAtOnceAndAfterAButtonClick()
+    {
+        using var home = new TempHome();
+        // The launcher's window keeps the focus on the button that opened the model.
+        var launches = 0;
+        var launch = new Button { Content = "启动" };
+        launch.Click += (_, _) => launches++;
+        new Window { Content = launch }.Show();
+        launch.Focus();
+
+        var (package, model, _) = Load(home, "earth-revolution");
+        var player = new EarthModelStudio.Views.PlayerWindow(package, model);
+        player.Show();
+        var canvas = Tree(model.View).First(c => c.GetType().Name == "CelestialView" && !(bool)Prop(c, "InsetMode")!);
+        bool Space()
+        {
+            player.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+            player.KeyReleaseQwerty(PhysicalKey.Space, RawInputModifiers.None);
+            return (bool)Prop(canvas, "IsPlaying")!;
+        }
+        Assert.False(Space());
+        Assert.Equal(0, launches);
+
+        // A click on 秋分 focuses that button and stops the orbit there; Space plays on.
+        var autumn = Tree(model.View).OfType<Button>().First(b => (b.Content as TextBlock)?.Text == "秋分");
+        var at = Avalonia.VisualExtensions.TranslatePoint(autumn, new Avalonia.Point(6, 6), player)!.Value;
+        player.MouseDown(at, MouseButton.Left);
+        player.MouseUp(at, MouseButton.Left);
+        Assert.Equal(180d, (double)Prop(canvas, "OrbitAngle")!, 6);
+        Assert.True(Space());
+        player.Close();
     }
 
     [AvaloniaFact]

@@ -81,6 +81,9 @@ public sealed class CelestialView : Control, IDisposable
     public bool InsetMode { get; set; }
     public bool ExaggerateTilt { get; set; }
 
+    /// <summary>Width at the right that a panel covers (the classroom card); the orbit stays left of it.</summary>
+    public double RightInset { get; set; }
+
     public SceneView View
     {
         get => _view;
@@ -341,8 +344,10 @@ public sealed class CelestialView : Control, IDisposable
     /// <summary>The sun in the middle, the orbit around it and the earth with its axis fixed in space.</summary>
     private void DrawRevolution(DrawingContext ctx, Size size, Matrix4x4 camera, double tilt)
     {
-        var center = new Point(size.Width / 2, size.Height / 2);
-        var orbitRadius = Math.Min(size.Width * 0.40, size.Height * 0.85) * _zoom;
+        // Centred in the width the panel leaves free, so the earth is never under the panel.
+        var width = size.Width - RightInset;
+        var center = new Point(width / 2, size.Height / 2);
+        var orbitRadius = Math.Min(width * 0.40, size.Height * 0.85) * _zoom;
         var sunRadius = Math.Max(10, orbitRadius * 0.13);
 
         Point OnOrbit(double deg, out float depth)

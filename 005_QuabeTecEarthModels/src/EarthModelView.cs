@@ -6,6 +6,7 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -146,7 +147,8 @@ public sealed class EarthModelView : UserControl, IDisposable
             }
         };
         // Keys are taken from the host Window rather than this control, so shortcuts work without
-        // this control having focus. The handler must be removed again on detach.
+        // this control having focus; on the tunnel route, so a focused button does not take Space
+        // first. The handlers must be removed again on detach.
         AttachedToVisualTree += (_, _) =>
         {
             Opacity = 1;
@@ -154,17 +156,19 @@ public sealed class EarthModelView : UserControl, IDisposable
             if (TopLevel.GetTopLevel(this) is Window window)
             {
                 _hostWindow = window;
-                window.KeyDown += OnKeyDown;
+                window.AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+                window.AddHandler(KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
             }
         };
-        // Detaching stops the timer and removes the window key handler. Setting _hostWindow to
+        // Detaching stops the timer and removes the window key handlers. Setting _hostWindow to
         // null keeps a later Dispose from removing the handler a second time.
         DetachedFromVisualTree += (_, _) =>
         {
             _uiTimer.Stop();
             if (_hostWindow != null)
             {
-                _hostWindow.KeyDown -= OnKeyDown;
+                _hostWindow.RemoveHandler(KeyDownEvent, OnKeyDown);
+                _hostWindow.RemoveHandler(KeyUpEvent, OnKeyUp);
                 _hostWindow = null;
             }
         };
@@ -180,7 +184,8 @@ public sealed class EarthModelView : UserControl, IDisposable
         _uiTimer.Stop();
         if (_hostWindow != null)
         {
-            _hostWindow.KeyDown -= OnKeyDown;
+            _hostWindow.RemoveHandler(KeyDownEvent, OnKeyDown);
+            _hostWindow.RemoveHandler(KeyUpEvent, OnKeyUp);
             _hostWindow = null;
         }
         _canvas.Dispose();
@@ -655,6 +660,7 @@ public sealed class EarthModelView : UserControl, IDisposable
     {
         _showLessons = visible;
         if (_lessons == null) return;
+        _canvas.RightInset = visible ? _lessons.Width + _lessons.Margin.Right : 0;
         if (visible)
         {
             _lessons.IsVisible = true;
@@ -860,6 +866,12 @@ public sealed class EarthModelView : UserControl, IDisposable
         }
     }
 
+    /// <summary>A focused button clicks when Space is let go; Space belongs to play / pause.</summary>
+    private static void OnKeyUp(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Space) e.Handled = true;
+    }
+
     // ---------------------------------------------------------------------
     // 小件
     // ---------------------------------------------------------------------
@@ -945,6 +957,7 @@ public sealed class EarthModelView : UserControl, IDisposable
     {
         if (_viewSwitch != null) _viewSwitch.IsVisible = HasViewSwitch;
         if (_lessons != null) _lessons.IsVisible = _showLessons;
+        if (_lessons != null) _canvas.RightInset = _showLessons ? _lessons.Width + _lessons.Margin.Right : 0;
         if (_seasonPanel != null) _seasonPanel.IsVisible = IsRevolution;
         if (_closeupHost != null) _closeupHost.IsVisible = _showCloseup;
         if (_closeupLabel != null) _closeupLabel.IsVisible = _showCloseup;

@@ -20,13 +20,6 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var services = AppServices.Create();
-            // An update left by an earlier run replaces this launcher: nothing else starts.
-            if (LauncherUpdater.TryApplyPending(services.Paths) || LauncherUpdate.TryApplyPending(services.Paths))
-            {
-                desktop.Shutdown();
-                return;
-            }
-
             var window = new MainWindow();
             var vm = new MainViewModel(services)
             {
@@ -36,7 +29,13 @@ public partial class App : Application
                     L.I["update.launcherNow"], L.I["update.launcherLater"]).ShowDialog<bool>(window),
             };
             window.DataContext = vm;
-            window.Opened += async (_, _) => await vm.RunStartupUpdateAsync();
+            // Once per start: the launcher update flow hides and shows the window again.
+            async void RunStartupUpdate(object? sender, EventArgs e)
+            {
+                window.Opened -= RunStartupUpdate;
+                await vm.RunStartupUpdateAsync();
+            }
+            window.Opened += RunStartupUpdate;
             desktop.MainWindow = window;
         }
         base.OnFrameworkInitializationCompleted();

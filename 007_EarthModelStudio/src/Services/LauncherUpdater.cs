@@ -9,8 +9,8 @@ namespace EarthModelStudio.Services;
 /// <summary>
 /// 启动器自更新。
 /// 一个下载按钮把发布包里的启动器原封不动铺进安装目录（包里的 .GC 目录不动）；
-/// 清理同平台旧版本由安装目录的 .GC/update/apply.sh|bat 完成，脚本先启动新版。
-/// 启动时也收编 .GC/update/ 里未执行的更新。
+/// 清理同平台旧版本由更新目录（默认安装目录的 .GC/update/）里的 apply.sh|bat 完成，脚本先启动新版。
+/// 启动时也收编更新目录里未执行的更新。
 /// </summary>
 public static class LauncherUpdater
 {
@@ -115,7 +115,7 @@ public static class LauncherUpdater
             // 解压结果里没有合法启动器（空包）-> 明确报错，不写 marker
             if (newApp == null)
                 return Fail("解压结果里没有找到新版启动器");
-            // 写下一次启动要执行的脚本标记，.sh/.bat 放到安装目录的 .GC/update/
+            // 写下一次启动要执行的脚本标记，.sh/.bat 放到更新目录
             Directory.CreateDirectory(paths.UpdateRoot);
             File.WriteAllText(Path.Combine(paths.UpdateRoot, "update.txt"),
                 "NAME=" + newApp + "\nVERSION=" + latest + "\nPLATFORM=" + PlatformLabel + "\n");
@@ -158,7 +158,7 @@ public static class LauncherUpdater
         {
             var isWindows = OperatingSystem.IsWindows();
             var scriptPath = Path.Combine(paths.UpdateRoot, isWindows ? "apply.bat" : "apply.sh");
-            var content = isWindows ? WindowsScript() : UnixScript();
+            var content = isWindows ? WindowsScript(paths.InstallDirectory) : UnixScript(paths.InstallDirectory);
             File.WriteAllText(scriptPath, content, new UTF8Encoding(false));
             if (!isWindows)
             {
@@ -203,13 +203,13 @@ public static class LauncherUpdater
         return ScheduleApply(paths, name);
     }
 
-    private static string UnixScript()
+    private static string UnixScript(string installDir)
     {
         var sb = new StringBuilder();
         sb.AppendLine("#!/bin/sh");
-        sb.AppendLine("# script lives in .GC/update/ ; install dir is two levels up");
+        sb.AppendLine("# script lives in the update folder; the launcher writes the install dir in");
         sb.AppendLine("HERE=$(CDPATH= cd -- \"$(dirname -- \"$0\")\" && pwd)");
-        sb.AppendLine("DST=$(CDPATH= cd -- \"$HERE/../..\" && pwd)");
+        sb.AppendLine("DST='" + installDir.Replace("'", "'\\''") + "'");
         sb.AppendLine("MARKER=\"$HERE/update.txt\"");
         sb.AppendLine();
         sb.AppendLine("# read marker");
@@ -263,13 +263,13 @@ public static class LauncherUpdater
         return sb.ToString();
     }
 
-    private static string WindowsScript()
+    private static string WindowsScript(string installDir)
     {
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
         sb.AppendLine("chcp 65001 >nul 2>&1");
         sb.AppendLine("set \"HERE=%~dp0\"");
-        sb.AppendLine("set \"DST=%~dp0..\\..\"");
+        sb.AppendLine("set \"DST=" + installDir.Replace("%", "%%") + "\"");
         sb.AppendLine("set \"MARKER=%~dp0update.txt\"");
         sb.AppendLine("timeout /t 2 /nobreak >nul");
         sb.AppendLine();

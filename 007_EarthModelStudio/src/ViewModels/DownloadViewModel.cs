@@ -66,6 +66,8 @@ public partial class DownloadViewModel : ObservableObject
         var enabled = _services.Settings.Current.Sources.Where(s => s.Enabled).ToList();
         foreach (var gone in Sources.Where(s => !enabled.Contains(s.Model)).ToList())
             Sources.Remove(gone);
+        // A selected source that was removed or turned off is let go, so OnShown picks another.
+        if (SelectedSource is not null && !Sources.Contains(SelectedSource)) SelectedSource = null;
         foreach (var source in enabled.Where(s => Sources.All(i => i.Model != s)))
             Sources.Add(new SourceItemViewModel(source, this));
     }

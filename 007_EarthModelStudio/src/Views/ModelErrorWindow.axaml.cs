@@ -22,6 +22,8 @@ public sealed class ModelErrorWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         var okButton = new Button { Content = "确定", HorizontalAlignment = HorizontalAlignment.Right, Padding = new Avalonia.Thickness(18, 6) };
+        // App's onDark style keeps the button readable on the dark panel.
+        okButton.Classes.Add("onDark");
         // The button only closes the window; no result value is returned to the caller.
         okButton.Click += (_, _) => Close();
 

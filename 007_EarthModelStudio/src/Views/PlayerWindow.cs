@@ -175,6 +175,10 @@ public sealed class PlayerWindow : Window
         // been measured.
         ApplyChromeScale();
         KeyDown += OnKeyDown;
+        // Keys go to the focused element, whichever window it is in: the player takes the focus
+        // from the launcher's button that opened it.
+        Focusable = true;
+        Opened += (_, _) => Focus();
         Closed += OnClosed;
     }
 
