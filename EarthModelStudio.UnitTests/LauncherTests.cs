@@ -132,6 +132,14 @@ public class UpdateChainTests
         Assert.True(LauncherUpdate.TryApplyPending(home.Paths, launch: false));
         Assert.Contains("payload", File.ReadAllText(Path.Combine(update, "apply-update.sh")));
 
+        // A copy that fails (here the install folder is a file) keeps the manifest for the next start.
+        var blocked = Path.Combine(home.Root, "not-a-folder");
+        File.WriteAllText(blocked, "");
+        Json.Write(Path.Combine(update, "pending.json"), new PendingUpdate { Version = "9.9.9", InstallDirectory = blocked });
+        Assert.True(LauncherUpdate.TryApplyPending(home.Paths, launch: false));
+        Process.Start("/bin/sh", new[] { Path.Combine(update, "apply-update.sh") })!.WaitForExit();
+        Assert.True(File.Exists(Path.Combine(update, "pending.json")));
+
         Json.Write(Path.Combine(update, "pending.json"), new PendingUpdate { Version = UpdateService.CurrentLauncherVersion });
         Assert.False(LauncherUpdate.TryApplyPending(home.Paths, launch: false));
         Assert.False(File.Exists(Path.Combine(update, "pending.json")));
@@ -371,6 +379,8 @@ public class VersionStampTests
         Stamp(again);
         Stamp(changed);
         Assert.Equal(BuildOf(same), BuildOf(again));
+        // Stamping an already stamped tree keeps its build.
+        Assert.Equal(version.Models[1].Build, BuildOf(same));
         Assert.NotEqual(BuildOf(same), BuildOf(changed));
 
         Assert.Equal(1, Stamp(home.Dir("empty")).Code);

@@ -13,6 +13,8 @@ using CelestialView = earth::QuabeTec.EarthModels.CelestialView;
 using EarthRuntime = earth::QuabeTec.EarthModels.EarthModelRuntime;
 using Geometry = geo::QuabeTec.EarthModels.Geometry;
 using GeographyRuntime = geo::QuabeTec.EarthModels.GeographyRuntime;
+using GeographyView = geo::QuabeTec.EarthModels.GeographyView;
+using GeoMode = geo::QuabeTec.EarthModels.GeoMode;
 using ModelStrings = earth::QuabeTec.EarthModels.ModelStrings;
 using SceneView = earth::QuabeTec.EarthModels.SceneView;
 
@@ -59,6 +61,10 @@ public class ModelPlayTests
         summer.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(90d, (double)Prop(canvas, "OrbitAngle")!, 6);
         Assert.False((bool)Prop(canvas, "IsPlaying")!);
+
+        // The layer toggles start on, like the layers: one click hides the labels.
+        Tree(model.View).OfType<Button>().First(b => (b.Content as TextBlock)?.Text == "标注").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.False((bool)Prop(canvas, "ShowLabels")!);
         model.Dispose();
     }
 
@@ -151,6 +157,37 @@ public class ModelPlayTests
         var window = new Window { Width = 800, Height = 600, Content = runtime.CreateView(context) };
         window.Show();
         Assert.NotNull(window.CaptureRenderedFrame());
+    }
+
+    [AvaloniaFact]
+    public void Geography_FlatMapDrawsABorderGivenOnlyBySegments()
+    {
+        using var home = new TempHome();
+        var package = new ModelPackage { Manifest = new ModelManifest { Id = "bare" }, Directory = home.Dir("bare") };
+        Directory.CreateDirectory(package.DataDirectory);
+        File.WriteAllText(Path.Combine(package.DataDirectory, "borders.json"),
+            """{ "borders": [ { "name": "b", "between": "亚洲-欧洲", "segments": [ { "name": "s", "lines": [ [ [20, 10], [80, 50] ] ] } ] } ] }""");
+        using var runtime = new GeographyRuntime();
+        var context = new ModelContext(package, "zh-CN", 512, () => { }, null);
+        runtime.Prepare(context);
+        var window = new Window { Width = 800, Height = 600, Content = runtime.CreateView(context) };
+        window.Show();
+        var view = Tree(window).OfType<GeographyView>().Single();
+        view.Mode = GeoMode.Flat2D;
+        byte[] Frame()
+        {
+            using var frame = window.CaptureRenderedFrame()!;
+            using var buffer = frame.Lock();
+            var bytes = new byte[buffer.RowBytes * buffer.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(buffer.Address, bytes, 0, bytes.Length);
+            return bytes;
+        }
+        var withBorders = Frame();
+        view.ShowBorders = false;
+        var without = Frame();
+        view.ShowBorders = true;
+        Assert.Equal(withBorders, Frame());
+        Assert.NotEqual(withBorders, without);
     }
 }
 

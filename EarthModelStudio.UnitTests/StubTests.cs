@@ -22,10 +22,10 @@ public sealed class StubTests : IAsyncLifetime
         _repoDir = _home.Dir("repo");
         TempHome.WriteRemote(_repoDir, ("alpha", "1.0"));
         var version = Json.Read<RepoVersion>(Path.Combine(_repoDir, "version.json"))!;
-        version.Launcher.Version = "2.0.0";
+        version.Launcher.Version = "99.0.0";
         Json.Write(Path.Combine(_repoDir, "version.json"), version);
         var stage = _home.Dir("stage");
-        File.WriteAllText(Path.Combine(stage, "GC-2.0.0-" + LauncherUpdater.PlatformLabel + ".exe"), "new launcher");
+        File.WriteAllText(Path.Combine(stage, "GC-99.0.0-" + LauncherUpdater.PlatformLabel + ".exe"), "new launcher");
         Directory.CreateDirectory(Path.Combine(_repoDir, "dist"));
         ZipFile.CreateFromDirectory(stage, Path.Combine(_repoDir, "dist", "GC-" + UpdateService.CurrentRid + ".zip"));
         Git("init", "-q");
@@ -79,12 +79,12 @@ public sealed class StubTests : IAsyncLifetime
     public async Task ReleaseRemote_TakesTheReleaseVersionAndAssets()
     {
         var version = (await new GitCodeReleaseRemote(null!, _repository).GetVersionAsync(default))!;
-        Assert.Equal("2.0.0", version.Launcher.Version);
+        Assert.Equal("99.0.0", version.Launcher.Version);
         var package = version.Launcher.Packages[UpdateService.CurrentRid];
-        Assert.StartsWith(_repository + "/releases/download/v2.0.0/", package.Url);
+        Assert.StartsWith(_repository + "/releases/download/v99.0.0/", package.Url);
         var zip = File.ReadAllBytes(Path.Combine(_repoDir, "dist", "GC-" + UpdateService.CurrentRid + ".zip"));
         Assert.Equal(Convert.ToHexString(SHA256.HashData(zip)).ToLowerInvariant(), package.Sha256);
-        Assert.Equal("2.0.0", await LauncherUpdater.CheckAsync(new GitCodeReleaseRemote(null!, _repository)));
+        Assert.Equal("99.0.0", await LauncherUpdater.CheckAsync(new GitCodeReleaseRemote(null!, _repository)));
     }
 
     [Fact]

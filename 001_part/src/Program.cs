@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 /// 模型 build 号由内容指纹**自动计算**（CI 双平台产物一致的铁律：同一组文件无论在哪台机器
 /// 算都得出同一个号）：
 ///
-///   - <b>模型 build</b>（manifest 去掉 build 字段后的内容 + model/&lt;id&gt;/&lt;id&gt;.model 下各文件的
+///   - <b>模型 build</b>（manifest 去掉 build 与 updatedAt 字段后的内容 + model/&lt;id&gt;/&lt;id&gt;.model 下各文件的
 ///     相对路径与内容，SHA-256 开头 10 位，写进 manifest 的 build 字段）
 ///   - <b>模型版本</b>（manifest 的 version 字段，缺省为 1.0）
 ///   - <b>启动器 revision</b>（src/ 下 .cs / .axaml / .csproj / .json / .props 的 SHA-256 开头 10 位）
@@ -47,9 +47,10 @@ foreach (var dir in Directory.GetDirectories(modelsRoot).OrderBy(p => Path.GetFi
     string? mver = mf["version"]?.GetValue<string>();
     string hv   = string.IsNullOrWhiteSpace(mver) ? "1.0" : mver.Trim();
 
-    // Strip build before hashing, otherwise writing the result back would change the next run's
-    // input. updatedAt is not stripped, so it still feeds the fingerprint on later runs.
+    // Strip build and updatedAt before hashing, otherwise writing them back would change the next
+    // run's input.
     mf.Remove("build");                                            // build 不参与指纹（它是结果，不是输入）
+    mf.Remove("updatedAt");
 
     // Hash the compact JSON form, so the indentation used when the manifest is saved does not
     // matter. Key order still does, because properties are serialized in the order they appear in

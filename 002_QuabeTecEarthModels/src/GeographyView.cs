@@ -852,6 +852,27 @@ namespace QuabeTec.EarthModels
                 foreach (var b in _borders.Borders)
                 {
                     var pen = BorderPenFor(b.Between);
+                    // As on the globe, a border with Segments draws only those, each with its own dot and label.
+                    if (b.Segments is { Count: > 0 })
+                    {
+                        for (var si = 0; si < b.Segments.Count; si++)
+                        {
+                            var segment = b.Segments[si];
+                            if (segment.Lines.Count == 0) continue;
+                            var segmentPen = BorderSegmentPen(pen, si);
+                            foreach (var line in segment.Lines)
+                                DrawFlatPolyline(ctx, line, map, segmentPen.glow);
+                            foreach (var line in segment.Lines)
+                                DrawFlatPolyline(ctx, line, map, segmentPen.line);
+                            var mid = MidPoint(segment.Lines[0]);
+                            if (mid is null) continue;
+                            var p = map(mid[0], mid[1]);
+                            ctx.DrawEllipse(segmentPen.dot, null, p, 3, 3);
+                            if (_showLabels)
+                                DrawText(ctx, Pick(segment.NameI18n, segment.Name), p.X + 8, p.Y - 5, 10 * TextScale, segmentPen.dot, TextAlignment.Left);
+                        }
+                        continue;
+                    }
                     foreach (var line in b.Lines)
                         DrawFlatPolyline(ctx, line, map, pen.glow);
                     foreach (var line in b.Lines)

@@ -64,8 +64,7 @@ public sealed class EarthModelView : UserControl, IDisposable
         // ResolveViews also sets CurrentView to the first resolved view, so it has to run before
         // anything below reads IsRevolution or StartAngle.
         _views = ResolveViews(runtime.Scene);
-        // The close-up flag is taken once from the starting view and is not assigned anywhere else
-        // here, so switching views later does not show or hide the close-up globe.
+        // The close-up globe belongs to the revolution view; SwitchView updates the flag.
         _showCloseup = IsRevolution;
         Background = new SolidColorBrush(Color.Parse("#05070F"));
 
@@ -400,6 +399,7 @@ public sealed class EarthModelView : UserControl, IDisposable
     {
         CurrentView = NormalizeView(view);
         _canvas.View = IsRevolution ? SceneView.Revolution : SceneView.Rotation;
+        _showCloseup = IsRevolution;
         _canvas.JumpToOrbit(StartAngle);
         _canvas.CameraElevation = _overhead
             ? (IsRevolution ? 74 : 62)

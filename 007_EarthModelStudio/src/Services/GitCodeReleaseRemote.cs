@@ -123,7 +123,7 @@ public sealed class GitCodeReleaseRemote : IModelRemote
         }
     }
 
-    private static int CompareVersion(string a, string b)
+    internal static int CompareVersion(string a, string b)
     {
         // "1.10.0" beats "1.9.0" when both parse. Otherwise they are compared as plain text, where
         // "v1.9" sorts above "v1.10".

@@ -19,8 +19,8 @@ public sealed class PendingUpdate
 /// 启动器热更新。
 /// 流程分两步：
 ///  1. 正常进程启动时，若 pending.json 存在且版本与当前不同，则写一个脚本：
-///     先 sleep 2 秒（等当前进程退出），再把 payload 拷回安装目录，最后删除
-///     pending.json 并拉起（已更新的）启动器。
+///     先 sleep 2 秒（等当前进程退出），再把 payload 拷回安装目录，拷贝成功才删除
+///     pending.json（失败则保留，下次启动再试），最后拉起启动器。
 ///  2. 脚本被启动后，当前进程立即退出。
 ///
 /// Unix 上单文件可执行自身无法被覆盖，因此用 shell 脚本实现。
@@ -160,7 +160,8 @@ public static class LauncherUpdate
         // are overwritten.
         sb.AppendLine("timeout /t 2 /nobreak >nul");
         sb.AppendLine("xcopy /E /Y /I /Q \"%SRC%\\*\" \"%DST%\\\" >nul 2>&1");
-        sb.AppendLine("if exist \"%PENDING%\" del /Q \"%PENDING%\" >nul 2>&1");
+        // A failed copy keeps the manifest for the next start; the relaunch below skips it once.
+        sb.AppendLine("if errorlevel 1 (set \"EMS_NO_SELF_UPDATE=1\") else if exist \"%PENDING%\" del /Q \"%PENDING%\" >nul 2>&1");
         // 重新启动已更新的启动器
         sb.AppendLine("if exist \"%EXE%\" start \"\" \"%EXE%\"");
         // The script deletes itself last, after the relaunch has been started.
@@ -181,9 +182,9 @@ public static class LauncherUpdate
         sb.AppendLine("sleep 2");
         // Copying "payload/." merges the payload's contents, including dot files, into the install
         // folder instead of nesting a payload folder inside it.
-        sb.AppendLine($"cp -R {Q(payload + "/.")} {Q(installDir + "/")}");
+        // A failed copy keeps the manifest for the next start; the relaunch below skips it once.
+        sb.AppendLine($"if cp -R {Q(payload + "/.")} {Q(installDir + "/")}; then rm -f {Q(pendingFile)}; else export EMS_NO_SELF_UPDATE=1; fi");
         sb.AppendLine($"chmod +x {Q(exePath)} 2>/dev/null");
-        sb.AppendLine($"rm -f {Q(pendingFile)}");
         sb.AppendLine($"{Q(exePath)} >/dev/null 2>&1 &");
         sb.AppendLine($"rm -f {Q(script)}");
         return sb.ToString();

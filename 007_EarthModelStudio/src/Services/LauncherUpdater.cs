@@ -43,7 +43,7 @@ public static class LauncherUpdater
             if (v == null) return null;
             var latest = (v.Launcher.Version ?? "").Trim();
             if (latest.Length == 0) return null;
-            if (string.Equals(latest, RunningVersion, StringComparison.OrdinalIgnoreCase))
+            if (GitCodeReleaseRemote.CompareVersion(latest, RunningVersion) <= 0)
                 return null;
             return latest;
         }
@@ -286,16 +286,16 @@ public static class LauncherUpdater
         sb.AppendLine("start \"\" \"%DST%\\%NEWNAME%\"");
         sb.AppendLine();
         sb.AppendLine("rem delete old GC-* files: SAME platform only, version != latest");
-        sb.AppendLine("powershell -NoProfile -ExecutionPolicy Bypass -Command \"^");
-        sb.AppendLine("$dst='%DST%'; $new='%NEWNAME%'; $ver='%NEWVER%'; $plat='%NEWPLAT%';^");
-        sb.AppendLine("Get-ChildItem -LiteralPath $dst -Filter 'GC-*' | ForEach-Object {^");
-        sb.AppendLine("  $n=$_.Name; if($n -eq $new){return};^");
-        sb.AppendLine("  $m=[regex]::Match($n,'^GC-(.+?)-([^-]+)-([^-]+)\\.(app|exe)$');^");
-        sb.AppendLine("  if(-not $m.Success){return};^");
-        sb.AppendLine("  $fver=$m.Groups[1].Value; $fplat=$m.Groups[2].Value+'-'+$m.Groups[3].Value;^");
-        sb.AppendLine("  if($fplat -ne $plat){return};^");
-        sb.AppendLine("  if($fver -eq $ver){ Write-Host \\\"keep: $n\\\" }^");
-        sb.AppendLine("  else { Write-Host \\\"remove: $n\\\"; Remove-Item -LiteralPath $_.FullName -Recurse -Force -ErrorAction SilentlyContinue }^");
+        sb.Append("powershell -NoProfile -ExecutionPolicy Bypass -Command \"");
+        sb.Append("$dst='%DST%'; $new='%NEWNAME%'; $ver='%NEWVER%'; $plat='%NEWPLAT%';");
+        sb.Append("Get-ChildItem -LiteralPath $dst -Filter 'GC-*' | ForEach-Object {");
+        sb.Append("  $n=$_.Name; if($n -eq $new){return};");
+        sb.Append("  $m=[regex]::Match($n,'^GC-(.+?)-([^-]+)-([^-]+)\\.(app|exe)$');");
+        sb.Append("  if(-not $m.Success){return};");
+        sb.Append("  $fver=$m.Groups[1].Value; $fplat=$m.Groups[2].Value+'-'+$m.Groups[3].Value;");
+        sb.Append("  if($fplat -ne $plat){return};");
+        sb.Append("  if($fver -eq $ver){ Write-Host \\\"keep: $n\\\" }");
+        sb.Append("  else { Write-Host \\\"remove: $n\\\"; Remove-Item -LiteralPath $_.FullName -Recurse -Force -ErrorAction SilentlyContinue }");
         sb.AppendLine("}\"");
         sb.AppendLine();
         sb.AppendLine("del /Q \"%MARKER%\" >nul 2>&1");
@@ -362,6 +362,7 @@ public static class LauncherUpdater
         catch (Exception e)
         {
             Console.Error.WriteLine("安装新版失败: " + e.Message);
+            throw;
         }
         return null;
     }

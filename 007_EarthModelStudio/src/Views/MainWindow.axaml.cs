@@ -161,10 +161,10 @@ public partial class MainWindow : Window
 
         if (loaded is null || error is not null)
         {
-            var message = error?.Message ?? L.I["player.errorHint"];
+            var message = error is null ? L.I["player.errorHint"] : error.Message + "\n\n" + L.I["player.errorHint"];
             new ModelErrorWindow(
                     L.I.F("player.errorTitle", package.LocalizedName),
-                    message + "\n\n" + L.I["player.errorHint"])
+                    message)
                 .Show(this);
             return;
         }

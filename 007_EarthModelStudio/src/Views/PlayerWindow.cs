@@ -137,7 +137,7 @@ public sealed class PlayerWindow : Window
         {
             // A double-click on a title-bar button also bubbles up here. Without this check, a
             // quick double-click on minimize or close would also toggle maximize.
-            if (e.Source is Button) return; // child buttons handle their own clicks
+            if ((e.Source as Visual)?.FindAncestorOfType<Button>(true) is not null) return; // child buttons handle their own clicks
             ToggleMaximize();
         };
         _maximizeButton = maxButton;
