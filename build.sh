@@ -8,8 +8,8 @@ cd "$(dirname "$0")"
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 build() { dotnet build EarthModelStudio.sln -c Debug -nologo -v q -clp:ErrorsOnly; }
-stamp() { dotnet run --project 001_part/VersionStamp.csproj -c Debug --no-build -- "$PWD"; }
-harness() { LANG=zh_CN.UTF-8 dotnet 004_EarthModelStudioTests/bin/Debug/net10.0/EarthModelStudio.Tests.dll "$@"; }
+stamp() { dotnet run --project VersionStamp/VersionStamp.csproj -c Debug --no-build -- "$PWD"; }
+harness() { LANG=zh_CN.UTF-8 dotnet EarthModelStudio.Tests/bin/Debug/net10.0/EarthModelStudio.Tests.dll "$@"; }
 
 case "${1:-build}" in
   build) build ;;
@@ -29,6 +29,6 @@ case "${1:-build}" in
     summary=$(grep -E "Passed: +[0-9]+" <<<"$unit" | tail -1)
     echo "unit: $(sed -E 's/.*Passed: +([0-9]+).*/\1/' <<<"$summary") passed, $(sed -E 's/.*Failed: +([0-9]+).*/\1/' <<<"$summary") failed"
     ;;
-  run) build; dotnet run --project 007_EarthModelStudio/EarthModelStudio.csproj -c Debug --no-build ;;
+  run) build; dotnet run --project EarthModelStudio/EarthModelStudio.csproj -c Debug --no-build ;;
   *) echo "usage: ./build.sh [build|stamp|test|run]" >&2; exit 2 ;;
 esac

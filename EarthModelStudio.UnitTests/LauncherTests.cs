@@ -331,7 +331,7 @@ public class VersionStampTests
 {
     private static (int Code, string Output) Stamp(string root)
     {
-        var dll = Path.Combine(TempHome.RepoRoot, "001_part", "bin", "Debug", "net10.0", "VersionStamp.dll");
+        var dll = Path.Combine(TempHome.RepoRoot, "VersionStamp", "bin", "Debug", "net10.0", "VersionStamp.dll");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(dll);
         psi.ArgumentList.Add(root);
