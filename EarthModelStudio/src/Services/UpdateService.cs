@@ -174,10 +174,10 @@ public sealed class UpdateService
                     var parent = Path.GetDirectoryName(target);
                     if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
                     await File.WriteAllBytesAsync(target, bytes, ct);
-                    var done2 = Interlocked.Add(ref done, bytes.Length);
+                    var downloaded = Interlocked.Add(ref done, bytes.Length);
                     progress?.Report(new UpdateProgress
                     {
-                        Value = 0.05 + 0.72 * (index + Math.Min(1, (double)done2 / Math.Max(1, total))) / Math.Max(1, count),
+                        Value = 0.05 + 0.72 * (index + Math.Min(1, (double)downloaded / Math.Max(1, total))) / Math.Max(1, count),
                         Message = L.I.F("update.downloadingModel", model.Id),
                         Detail = entry.RelativePath
                     });

@@ -34,7 +34,7 @@ public partial class ConfirmWindow : Window
         {
             Content = null;
 
-            var shell = new Border
+            Content = new Border
             {
                 CornerRadius = new CornerRadius(14),
                 BorderBrush = this.FindResource("Line") as IBrush ?? Brushes.Gray,
@@ -43,8 +43,6 @@ public partial class ConfirmWindow : Window
                 ClipToBounds = true,
                 Child = content,
             };
-
-            Content = shell;
         }
 
         var msg = this.FindControl<TextBlock>("MessageText");

@@ -72,13 +72,12 @@ public sealed class LoadingWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
         };
 
-        var panel = new StackPanel
+        Content = new StackPanel
         {
             Margin = new Avalonia.Thickness(22, 20),
             Spacing = 12,
             Children = { title, _bar, _stage, _percent },
         };
-        Content = panel;
     }
 
     /// <summary>更新进度（value 0-1）与阶段文案。线程安全，自动切到 UI 线程。</summary>

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
                         // Closes the player window once it exists, otherwise the loading window.
                         // It is posted to the UI thread, so the callback may be raised from any
                         // thread and still close the window that is current when it runs.
-                        var wnd = (Window?)window ?? (Window?)loading;
+                        var wnd = (Window?)window ?? loading;
                         wnd?.Close();
                     }),
                 (value, message) => loading.Report(value, message));

@@ -39,7 +39,6 @@ public sealed class ModelErrorWindow : Window
             panel.Children.Add(child);
         }
 
-        var content = new Border { CornerRadius = new Avalonia.CornerRadius(12), Background = new SolidColorBrush(Color.Parse("#0B1226")), Child = panel };
-        Content = content;
+        Content = new Border { CornerRadius = new Avalonia.CornerRadius(12), Background = new SolidColorBrush(Color.Parse("#0B1226")), Child = panel };
     }
 }

@@ -26,10 +26,9 @@ public sealed class PlayerWindow : Window
     private readonly List<Button> _titleButtons = new();
     private readonly List<Avalonia.Controls.Shapes.Path> _titleGlyphs = new();
     private Avalonia.Controls.Shapes.Path? _maximizeGlyph;
-    private Avalonia.Controls.Shapes.Path? _restoreGlyph;
     private readonly List<Avalonia.Controls.Shapes.Ellipse> _titleBadges = new();
-    private string _maxMaxPath = "";
-    private string _maxRestorePath = "";
+    private string _maximizeGlyphPath = "";
+    private string _restoreGlyphPath = "";
     private Button? _helpButton;
 
     // The minimum window (1000x680) is tuned for regular 100% displays. On high-DPI screens the
@@ -72,7 +71,7 @@ public sealed class PlayerWindow : Window
         {
             Text = package.LocalizedName,
             Foreground = new SolidColorBrush(barText),
-            FontSize = 11.5,
+            FontSize = BaseTitleFont,
             Margin = new Thickness(14, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
             [Grid.ColumnProperty] = 0
@@ -86,7 +85,7 @@ public sealed class PlayerWindow : Window
             Background = Brushes.Transparent,
             Foreground = new SolidColorBrush(btnText),
             BorderThickness = new Thickness(0),
-            FontSize = 11.5,
+            FontSize = BaseHelpFont,
             CornerRadius = new CornerRadius(7),
             Margin = new Thickness(0, 0, 6, 0),
             HorizontalContentAlignment = HorizontalAlignment.Center,
@@ -111,9 +110,8 @@ public sealed class PlayerWindow : Window
         maxButton.Click += (_, _) => ToggleMaximize();
         closeButton.Click += (_, _) => Close();
         _maximizeGlyph = maximizeGlyph;
-        _restoreGlyph = maximizeGlyph;
-        _maxRestorePath = "M2.6,3.6 L7.4,3.6 L7.4,8.4 L2.6,8.4 Z M2.6,3.6 L2.6,1.6 L7.4,1.6 L7.4,6.4";
-        _maxMaxPath = "M2.2,2.2 L7.8,2.2 L7.8,7.8 L2.2,7.8 Z";
+        _restoreGlyphPath = "M2.6,3.6 L7.4,3.6 L7.4,8.4 L2.6,8.4 Z M2.6,3.6 L2.6,1.6 L7.4,1.6 L7.4,6.4";
+        _maximizeGlyphPath = "M2.2,2.2 L7.8,2.2 L7.8,7.8 L2.2,7.8 Z";
 
         var titleBar = new Border
         {
@@ -259,7 +257,7 @@ public sealed class PlayerWindow : Window
             // The maximize glyph is re-parsed from one of two path strings, one drawing a single
             // square and one drawing two offset squares. These must be assigned before the first
             // WindowState change fires.
-            _maximizeGlyph.Data = Avalonia.Media.Geometry.Parse(maximized ? _maxRestorePath : _maxMaxPath);
+            _maximizeGlyph.Data = Avalonia.Media.Geometry.Parse(maximized ? _restoreGlyphPath : _maximizeGlyphPath);
         }
         if (_maximizeButton != null)
         {

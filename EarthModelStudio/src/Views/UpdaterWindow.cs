@@ -111,10 +111,10 @@ public sealed class UpdaterWindow : Window
 
         // Out-of-range values are clamped to the bar's 0..1 range first, so both the bar and the
         // percentage stay within it; for example 1.2 shows 100% and -0.5 shows 0%.
-        var d = Math.Clamp(value, 0, 1);
-        _bar.Value = d;
+        var clamped = Math.Clamp(value, 0, 1);
+        _bar.Value = clamped;
         // The "0" format rounds to a whole number, for example 0.456 shows "46%".
-        _percent.Text = $"{d * 100:0}%";
+        _percent.Text = $"{clamped * 100:0}%";
         // A null or blank stage or detail keeps the previous text, so callers can send only a new
         // value without erasing either line.
         if (!string.IsNullOrWhiteSpace(stage))
