@@ -16,7 +16,7 @@ using System.Text.Json.Nodes;
 ///   - <b>启动器 revision</b>（src/ 下 .cs / .axaml / .csproj / .json / .props 的 SHA-256 开头 10 位）
 ///
 /// 隐藏文件、.user 文件与 bin/obj 下的构建产物不参与指纹。
-/// 用法: dotnet run --project tools/BuildTool/VersionStamp.csproj [-c Release] [根目录] [启动器主版本号]
+/// 用法: dotnet run --project VersionStamp/VersionStamp.csproj [-c Release] [根目录] [启动器主版本号]
 ///   启动器主版本号省略时默认 1.0.0
 /// </summary>
 string baseDir   = args.Length > 0 ? Path.GetFullPath(args[0]) : Directory.GetCurrentDirectory();
@@ -44,8 +44,8 @@ foreach (var dir in Directory.GetDirectories(modelsRoot).OrderBy(p => Path.GetFi
     if (mf is null) continue;
     // GetValue<string> throws if version is present but is not a JSON string, for example a number
     // like 1.0.
-    string? mver = mf["version"]?.GetValue<string>();
-    string hv   = string.IsNullOrWhiteSpace(mver) ? "1.0" : mver.Trim();
+    string? manifestVersion = mf["version"]?.GetValue<string>();
+    string modelVersion = string.IsNullOrWhiteSpace(manifestVersion) ? "1.0" : manifestVersion.Trim();
 
     // Strip build and updatedAt before hashing, otherwise writing them back would change the next
     // run's input.
@@ -68,13 +68,13 @@ foreach (var dir in Directory.GetDirectories(modelsRoot).OrderBy(p => Path.GetFi
     // path with '/' separators, so every machine produces the same hash for the same files.
     string package = Combine(chunks).Substring(0, 10);
 
-    mf["version"] = hv;                                            // 模型版本 = manifest 中的基础版本（缺省 1.0）
+    mf["version"] = modelVersion;                                  // 模型版本 = manifest 中的基础版本（缺省 1.0）
     mf["build"]   = package;                                       // 包身份写进 manifest，例如 0830f2ca73
     mf["updatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
     File.WriteAllText(manifest, mf.ToJsonString(jsonOptions) + "\n");
 
-    models.Add(new Dictionary<string, string> { ["id"] = id, ["version"] = hv, ["build"] = package, ["dir"] = "model/" + id });
-    Console.WriteLine($"    {id,-20} {hv,-8} (build {package})");
+    models.Add(new Dictionary<string, string> { ["id"] = id, ["version"] = modelVersion, ["build"] = package, ["dir"] = "model/" + id });
+    Console.WriteLine($"    {id,-20} {modelVersion,-8} (build {package})");
 }
 
 // -- 本体源码：src/ 下用户自有内容（每个文件: 相对路径 + 换行 + 字节），按路径排序再折叠 --

@@ -2,9 +2,7 @@ using EarthModelStudio.ModelSdk;
 
 namespace QuabeTec.EarthModels
 {
-    // ============================================================
-    // Фабрика модели
-    // ============================================================
+    /// <summary>Host entry point of the rotation model.</summary>
     public sealed class RotationModelFactory : IModelFactory
     {
         /// <summary>

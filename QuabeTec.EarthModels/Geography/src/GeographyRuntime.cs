@@ -152,7 +152,7 @@ namespace QuabeTec.EarthModels
             // view uses to draw.
             legend.Children.Add(LegendRow(new SolidColorBrush(Color.Parse("#FFDC70")), "洲界 / 分界线"));
 
-            var card = new Border
+            return new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(190, 8, 18, 32)),
                 CornerRadius = new CornerRadius(10),
@@ -162,7 +162,6 @@ namespace QuabeTec.EarthModels
                 Margin = new Thickness(0, 14, 16, 0),
                 Child = legend
             };
-            return card;
         }
 
         private static Control LegendRow(IBrush brush, string text)
@@ -200,7 +199,7 @@ namespace QuabeTec.EarthModels
                 });
                 item.Children.Add(new TextBlock
                 {
-                    Text = $"{Pick(zone.NameI18n, zone.Id)}",
+                    Text = Pick(zone.NameI18n, zone.Id),
                     Foreground = new SolidColorBrush(Color.Parse("#C2D4EC")),
                     FontSize = 11
                 });

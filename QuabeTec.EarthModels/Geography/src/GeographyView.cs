@@ -169,11 +169,7 @@ namespace QuabeTec.EarthModels
         {
             // The timer is created once and reused. Its 16 ms tick runs at render priority and
             // drives only the view's zoom, not model time.
-            _zoomTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, (_, _) =>
-            {
-                StepZoom();
-                return;
-            });
+            _zoomTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, (_, _) => StepZoom());
             if (!_zoomTimer.IsEnabled) _zoomTimer.Start();
         }
 
@@ -305,17 +301,17 @@ namespace QuabeTec.EarthModels
             // tiny drag or animation steps inside one bucket reuse the old geometry. For example,
             // yaw 10.2 and 10.24 both give key part 10. Borders and labels are drawn every frame
             // and are left out of the key.
-            var stale = key != _s3dKey;
+            var stale = key != _sphereKey;
             if (stale)
             {
                 // A stale key drops the coast, continent and band geometry so it is rebuilt under
                 // the new matrix. The unit-vector cache is not cleared, because lat/lon to
                 // unit-sphere conversion does not depend on the view.
-                _s3dKey = key;
-                _s3dCoast = null;
-                _s3dCont = null;
-                _s3dBands.Clear();
-                _s3dPlates.Clear();
+                _sphereKey = key;
+                _sphereCoast = null;
+                _sphereContinents = null;
+                _sphereBands.Clear();
+                _spherePlates.Clear();
             }
 
             // 2) 气候带（各带一条 3D 几何，缓存）
@@ -326,7 +322,7 @@ namespace QuabeTec.EarthModels
                     var bandKey = "band:" + z.Id;
                     // Band geometry is keyed by zone id. Two zones sharing an id would overwrite
                     // each other's entry, and each would redraw with whichever was built last.
-                    if (stale || !_s3dBands.TryGetValue(bandKey, out var band))
+                    if (stale || !_sphereBands.TryGetValue(bandKey, out var band))
                     {
                         var sg = new StreamGeometry();
                         using (var c = sg.Open())
@@ -334,7 +330,7 @@ namespace QuabeTec.EarthModels
                             AppendBand(c, m, cx, cy, r, z.LatMin, z.LatMax);
                         }
                         band = sg;
-                        _s3dBands[bandKey] = band;
+                        _sphereBands[bandKey] = band;
                     }
                     // Zones are filled before any lines so that coast, plates, continents, borders
                     // and labels paint on top. Changing this order hides the lines under the
@@ -347,9 +343,9 @@ namespace QuabeTec.EarthModels
             // 3) 海岸线（3D 投影；缓存）
             if (_showCoast)
             {
-                if (stale || _s3dCoast == null)
-                    _s3dCoast = BuildCoast(m, cx, cy, r);
-                ctx.DrawGeometry(null, CoastPen, _s3dCoast);
+                if (stale || _sphereCoast == null)
+                    _sphereCoast = BuildCoast(m, cx, cy, r);
+                ctx.DrawGeometry(null, CoastPen, _sphereCoast);
             }
 
             // 4.5) 板块分区
@@ -358,9 +354,9 @@ namespace QuabeTec.EarthModels
             // 4) 大陆轮廓（3D 投影；缓存）
             if (_showContinents)
             {
-                if (stale || _s3dCont == null)
-                    _s3dCont = BuildContinents(m, cx, cy, r);
-                ctx.DrawGeometry(null, ContinentPen, _s3dCont);
+                if (stale || _sphereContinents == null)
+                    _sphereContinents = BuildContinents(m, cx, cy, r);
+                ctx.DrawGeometry(null, ContinentPen, _sphereContinents);
             }
 
             // 5) 国界（含中途接缝点）
@@ -609,10 +605,10 @@ namespace QuabeTec.EarthModels
                 foreach (var line in b.Lines)
                     DrawGeo3D(ctx, line, m, cx, cy, r, pen.line, false);
                 // 标注：取线束中点
-                var mid2 = MidPoint(b.Lines[0]);
-                if (mid2 is not null)
+                var borderMid = MidPoint(b.Lines[0]);
+                if (borderMid is not null)
                 {
-                    var v = Geometry.ToCamera(Geometry.LatLonToUnit(mid2[1], mid2[0]), Matrix4x4.Identity, m);
+                    var v = Geometry.ToCamera(Geometry.LatLonToUnit(borderMid[1], borderMid[0]), Matrix4x4.Identity, m);
                     if (v.Z > 0.05f)
                     {
                         var p = Geometry.Project(v, r, cx, cy);
@@ -993,8 +989,7 @@ namespace QuabeTec.EarthModels
 
         private static IBrush PlateBrushFor(string id)
         {
-            var pen = PlatePenFor(id);
-            return pen.Brush ?? Brushes.White;
+            return PlatePenFor(id).Brush ?? Brushes.White;
         }
 
         private static Point Pt(Vector2 v) => new(v.X, v.Y);
@@ -1081,10 +1076,10 @@ namespace QuabeTec.EarthModels
         private Avalonia.Media.Geometry? _coastGeo; private double _coastCacheW = -1, _coastCacheH = -1;
         private readonly Dictionary<string, Avalonia.Media.Geometry> _flatCache = new(); private double _flatCacheW = -1, _flatCacheH = -1;
         private readonly Dictionary<string, (Vector3[] units, bool[] valid)> _unitCache = new();
-        private readonly Dictionary<string, Avalonia.Media.Geometry> _s3dBands = new();
-        private readonly Dictionary<string, Avalonia.Media.Geometry> _s3dPlates = new();
-        private Avalonia.Media.Geometry? _s3dCoast;
-        private Avalonia.Media.Geometry? _s3dCont;
-        private string _s3dKey = "";
+        private readonly Dictionary<string, Avalonia.Media.Geometry> _sphereBands = new();
+        private readonly Dictionary<string, Avalonia.Media.Geometry> _spherePlates = new();
+        private Avalonia.Media.Geometry? _sphereCoast;
+        private Avalonia.Media.Geometry? _sphereContinents;
+        private string _sphereKey = "";
     }
 }
